@@ -454,4 +454,13 @@ namespace System.Diagnostics.CodeAnalysis
     [ExcludeFromCodeCoverage]
     [DebuggerNonUserCode]
     internal sealed class NotNullAttribute : Attribute { }
+
+    [AttributeUsage(AttributeTargets.Method |
+                    AttributeTargets.Property, Inherited = false, AllowMultiple = true)]
+    [ExcludeFromCodeCoverage]
+    [DebuggerNonUserCode]
+    internal sealed class MemberNotNullWhenAttribute : Attribute
+    {
+        public MemberNotNullWhenAttribute(bool returnValue, string member) { }
+    }
 }
