@@ -300,9 +300,9 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             where TRequest : BaseHttpRequest where TResponse : BaseHttpResponse
         {
             // The fast path reinterprets the short's bits only when the enum's storage is exactly
-            // two bytes; any other size goes through a boxed cast instead.
+            // two bytes; any other size gets the code's value through Enum.ToObject.
             if (Unsafe.SizeOf<TErrorCode>() != Unsafe.SizeOf<short>())
-                return (TErrorCode)(object)returnCode;
+                return (TErrorCode)Enum.ToObject(typeof(TErrorCode), returnCode);
 
             return Unsafe.As<short, TErrorCode>(ref returnCode);
         }

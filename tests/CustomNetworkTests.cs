@@ -37,6 +37,8 @@ namespace Tests
 
     public enum ErrorCode : short { Empty = 7 }
 
+    public enum IntErrorCode { Empty = 7 }
+
     public class Session : ISessionPersistence { }
 
     public class ChangedDTO : IBaseDTO { }
@@ -155,6 +157,7 @@ namespace Tests
             var refused = await Send(network);
             Assert.False(refused.Success);
             Assert.Equal((ErrorCode.Empty, "empty list"), (refused.Error.ErrorCode, refused.Error.DebugMessage));
+            Assert.Equal(IntErrorCode.Empty, (await Send(Create<IntErrorCode>())).Error.ErrorCode);
         }
 
         [Fact]
