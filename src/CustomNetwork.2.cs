@@ -101,7 +101,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             FailHandler failHandler = (errorCode, message) =>
                 tcs.SetResult(
                     new ResponseContainer<TResponse, TErrorCode>(new ErrorContainer<TErrorCode>(
-                        Unsafe.SizeOf<TErrorCode>() != sizeof(Int16) ? (TErrorCode)(object)errorCode : Unsafe.As<Int16, TErrorCode>(ref errorCode), message)));
+                        Unsafe.SizeOf<TErrorCode>() != sizeof(Int16) ? (TErrorCode)Enum.ToObject(typeof(TErrorCode), errorCode) : Unsafe.As<Int16, TErrorCode>(ref errorCode), message)));
 
             var originalFailHandler = failHandler;
 

@@ -97,7 +97,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             // Built only after ProcessOperation so the stored operation, request and callbacks are
             // the possibly replaced ones; a resend reuses this same instance.
             requestInfo = new RequestInfo<TSessionPersistence>(operation, request, callbacks, _operationClient, _protocolSession);
-            SendRequest<TResponse>(requestInfo, null);
+            SendRequest<TResponse>(requestInfo, null, onFail);
         }
 
         public Task<ResponseContainer<TResponse, TErrorCode>> SendRequestAsync<TRequest, TResponse>(Func<TOperations, BaseHttpOperation<TRequest, TResponse, TOperationCode, TErrorCode, TSessionPersistence>> operationSelector, TRequest request)
@@ -161,7 +161,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             var result = RequestErrorHandler == null ? ErrorHandleResult.Unhandled : await RequestErrorHandler.Handle(requestInfo.Operation, requestInfo.Request, errorCode, debugMessage);
             if (result == ErrorHandleResult.NeedResend)
             {
-                SendRequest(requestInfo, taskCompletionSource);
+                SendRequest(requestInfo, taskCompletionSource, originalFailHandler);
             }
             else
             {
@@ -173,9 +173,10 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
 
         /// <summary>
         /// Async void: for callback callers, an Unhandled exception is rethrown onto the
-        /// synchronization context rather than to the caller.
+        /// synchronization context rather than to the caller, and an Unhandled send result goes to
+        /// onFail.
         /// </summary>
-        private async void SendRequest<TResponse>(RequestInfo<TSessionPersistence> requestInfo, TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource)
+        private async void SendRequest<TResponse>(RequestInfo<TSessionPersistence> requestInfo, TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource, FailHandler? onFail = null)
             where TResponse : BaseHttpResponse
         {
             var sendAgain = false;
@@ -188,7 +189,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                 {
                     // A non-Ok send result is routed through the error handler, which decides
                     // between resend, failure and ignoring.
-                    sendAgain = await ProcessSendResult(taskCompletionSource, requestInfo.Operation, requestInfo.Request, sendAgain, result);
+                    sendAgain = await ProcessSendResult(taskCompletionSource, requestInfo.Operation, requestInfo.Request, sendAgain, result, onFail);
                 }
             }
             catch (Exception e)
@@ -230,7 +231,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                 // Yield returns control before resending, so a handler that keeps answering
                 // NeedResend does not grow the stack without bound.
                 await Task.Yield();
-                SendRequest(requestInfo, taskCompletionSource);
+                SendRequest(requestInfo, taskCompletionSource, onFail);
             }
         }
 
@@ -256,7 +257,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
         /// Returns whether a resend is needed; the incoming sendAgain value is only the default for
         /// the Ignored and Unhandled cases.
         /// </summary>
-        private async Task<bool> ProcessSendResult<TResponse>(TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource, IBaseHttpOperation operation, BaseHttpRequest request, bool sendAgain, SendResult result)
+        private async Task<bool> ProcessSendResult<TResponse>(TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource, IBaseHttpOperation operation, BaseHttpRequest request, bool sendAgain, SendResult result, FailHandler? onFail)
             where TResponse : BaseHttpResponse
         {
             var handleResult = RequestErrorHandler == null ? ErrorHandleResult.Unhandled : await RequestErrorHandler.Handle(operation, request, result);
@@ -268,9 +269,17 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                     break;
                 case ErrorHandleResult.Unhandled:
                     // The failure code is the operation code, not a server error code. Callback
-                    // callers get no notice of an Unhandled send failure, and SetException throws
-                    // if the task is already complete.
-                    taskCompletionSource?.SetException(new RequestSendUnsuccessfulException((short) operation.Code, result));
+                    // callers get it through onFail, and SetException throws if the task is
+                    // already complete.
+                    var exception = new RequestSendUnsuccessfulException((short) operation.Code, result);
+                    if (taskCompletionSource != null)
+                    {
+                        taskCompletionSource.SetException(exception);
+                    }
+                    else
+                    {
+                        onFail?.Invoke(exception.Code, exception.Message);
+                    }
 
                     break;
                 case ErrorHandleResult.Ignored:

@@ -24,13 +24,13 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
         {
             // TrySetResult ignores a second completion, so a late success or fail callback after
             // the first one does nothing. A two-byte TErrorCode reinterprets the short's bits;
-            // other sizes use a boxed cast.
+            // other sizes get the code's value through Enum.ToObject or Convert.ChangeType.
             BaseHttpCallbacks = new BaseHttpCallbacks(
                 response => Response = (TResponse)response,
                 (returnCode, debugMessage) =>
                     TaskCompletionSource.TrySetResult(new ResponseContainer<TResponse, TErrorCode>(
                         new ErrorContainer<TErrorCode>(
-                            Unsafe.SizeOf<TErrorCode>() != sizeof(Int16) ? (TErrorCode)(object)returnCode : Unsafe.As<Int16, TErrorCode>(ref returnCode),
+                            Unsafe.SizeOf<TErrorCode>() != sizeof(Int16) ? (TErrorCode)(typeof(TErrorCode).IsEnum ? Enum.ToObject(typeof(TErrorCode), returnCode) : Convert.ChangeType(returnCode, typeof(TErrorCode))) : Unsafe.As<Int16, TErrorCode>(ref returnCode),
                             debugMessage))),
                 () => TaskCompletionSource.TrySetResult(new ResponseContainer<TResponse, TErrorCode>(Response)));
         }

@@ -142,6 +142,11 @@ namespace Tests
             network.SendRequest(o => o.Add, new AddRequest(), onFail: (code, message) => failed.SetResult((code, message)));
             Assert.Equal(((short)7, "empty list"), await failed.Task.WaitAsync(Wait));
 
+            var unsent = new TaskCompletionSource<short>();
+            _failures.Enqueue(new HttpRequestException("unreachable"));
+            network.SendRequest(o => o.Add, new AddRequest(1), onFail: (code, message) => unsent.SetResult(code));
+            Assert.Equal((short)OperationCode.Add, await unsent.Task.WaitAsync(Wait));
+
             Assert.Throws<ArgumentNullException>(() => network.SendRequest(o => o.Add, (AddRequest)null!));
             Assert.Throws<InvalidOperationException>(() => network.SendRequest<AddRequest, AddResponse>(o => null!, new AddRequest(1)));
         }
