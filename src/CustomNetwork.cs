@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using System.Threading.Tasks;
 using Sellerix.Protocol.BaseNetwork;
 using Sellerix.Protocol.Client;
@@ -182,8 +183,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             var sendAgain = false;
             try
             {
-                // The -1 argument is passed through unchanged to the networking module.
-                var result = await _networkListener.NetworkingModule.SendRequest(requestInfo, -1);
+                var result = await _networkListener.NetworkingModule.SendRequest(requestInfo, Timeout.Infinite);
 
                 if (result != SendResult.Ok)
                 {
