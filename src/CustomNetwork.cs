@@ -83,12 +83,11 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             {
                 onProcessResponse((TResponse)response);
             };
-            BaseHttpCallbacks? callbacks = null;
             RequestInfo<TSessionPersistence>? requestInfo = null;
             // The fail callback reads requestInfo through the closure, so it must be assigned
             // before the request is sent; it is built after ProcessOperation because that step may
             // replace the operation, request or callbacks.
-            callbacks = new BaseHttpCallbacks(opResponseAction, (errorCode, debugMessage) =>
+            var callbacks = new BaseHttpCallbacks(opResponseAction, (errorCode, debugMessage) =>
             {
                 RunGlobalFailHandler<TResponse>(requestInfo, errorCode, debugMessage, onFail, null);
             }, 
@@ -110,11 +109,10 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
             TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>> tcs = new();
             TResponse? response = null;
             var operation = operationSelector(_operations);
-            BaseHttpCallbacks? callbacks = null;
             RequestInfo<TSessionPersistence>? requestInfo = null;
             // The response callback only stores the response; the task completes in the success
             // callback, which relies on the response callback having run before it.
-            callbacks = new BaseHttpCallbacks(
+            var callbacks = new BaseHttpCallbacks(
                 (resp) =>
                 {
                     response = (TResponse)resp;
