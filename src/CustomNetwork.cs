@@ -217,7 +217,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                         sendAgain = true;
                         break;
                     default:
-                        ThrowInvalidErrorHandleErrorResult(taskCompletionSource, handleResult, e);
+                        ThrowInvalidErrorHandleResult(taskCompletionSource, handleResult, e);
                         break;
                 }
             }
@@ -237,7 +237,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
         /// Values outside the three defined results end in an InvalidOperationException that wraps
         /// the original exception, if any.
         /// </summary>
-        private static void ThrowInvalidErrorHandleErrorResult<TResponse>(TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource, ErrorHandleResult handleResult, Exception? exception = null)
+        private static void ThrowInvalidErrorHandleResult<TResponse>(TaskCompletionSource<ResponseContainer<TResponse, TErrorCode>>? taskCompletionSource, ErrorHandleResult handleResult, Exception? exception = null)
             where TResponse : BaseHttpResponse
         {
             var resultException = new InvalidOperationException($"{nameof(IRequestSendErrorHandler)} returned invalid {nameof(ErrorHandleResult)}: {handleResult}", exception);
@@ -284,7 +284,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                     // Ignored leaves an awaitable request pending forever.
                     break;
                 default:
-                    ThrowInvalidErrorHandleErrorResult(taskCompletionSource, handleResult);
+                    ThrowInvalidErrorHandleResult(taskCompletionSource, handleResult);
                     break;
             }
 
