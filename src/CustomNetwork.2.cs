@@ -53,7 +53,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
         }
 
         public void SendRequest<TRequest, TResponse, TSessionPersistence>(
-            Func<TOperations, BaseHttpOperation<TRequest, TResponse, TOperationCode, TErrorCode, TSessionPersistence>> func,
+            Func<TOperations, BaseHttpOperation<TRequest, TResponse, TOperationCode, TErrorCode, TSessionPersistence>> operationSelector,
             TRequest request,
             OperationResponseHandler<TResponse> onProcessResponse = null,
             FailHandler onFail = null,
@@ -68,7 +68,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                 ? null
                 : resp => onProcessResponse.Invoke((TResponse)resp);
 
-            var operation = func.Invoke(_operations);
+            var operation = operationSelector.Invoke(_operations);
 
             // Declared before assignment so the fail lambda can capture the callbacks object
             // itself. A retry then resends with the same callbacks.
@@ -85,7 +85,7 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
         /// keeps requesting retries, it stays pending.
         /// </summary>
         public Task<ResponseContainer<TResponse, TErrorCode>> SendRequestAsync<TRequest, TResponse, TSessionPersistence>(
-            Func<TOperations, BaseHttpOperation<TRequest, TResponse, TOperationCode, TErrorCode, TSessionPersistence>> func,
+            Func<TOperations, BaseHttpOperation<TRequest, TResponse, TOperationCode, TErrorCode, TSessionPersistence>> operationSelector,
             TRequest request)
             where TResponse : BaseHttpResponse
             where TRequest : BaseHttpRequest
@@ -103,14 +103,12 @@ namespace Sellerix.Protocol.Http.Client.CustomNetwork
                     new ResponseContainer<TResponse, TErrorCode>(new ErrorContainer<TErrorCode>(
                         Unsafe.SizeOf<TErrorCode>() != sizeof(Int16) ? (TErrorCode)Enum.ToObject(typeof(TErrorCode), errorCode) : Unsafe.As<Int16, TErrorCode>(ref errorCode), message)));
 
-            var originalFailHandler = failHandler;
-
-            var operation = func.Invoke(_operations);
+            var operation = operationSelector.Invoke(_operations);
 
             BaseHttpCallbacks callbacks = null;
 
             callbacks = new BaseHttpCallbacks(responseHandler, (errorCode, debugMessage) =>
-                RunGlobalFailHandler(operation, request, callbacks, errorCode, debugMessage, originalFailHandler), successHandler);
+                RunGlobalFailHandler(operation, request, callbacks, errorCode, debugMessage, failHandler), successHandler);
 
             SendRequest(operation, request, callbacks);
 
